@@ -1,0 +1,34 @@
+using System.IO;
+
+namespace Evritra.Modern.Plugins.NorbeRix.Tools
+{
+    public class FileReader : IFileReader
+    {
+        public FileReader() { }
+        /// <summary>
+        /// Returns the whole file, or an empty string when the file is missing or an IO error
+        /// occurs. Other exceptions, such as access denied, propagate.
+        /// </summary>
+        public string ReadFile(string filePath, bool flag)
+        {
+            var str = "";
+            try
+            {
+                // With BOM detection on, a byte-order mark picks the encoding; without one, UTF-8
+                // is used.
+                StreamReader streamReader = new StreamReader(filePath, true);
+                var s = streamReader.ReadToEnd();
+                str = str + s;
+                streamReader.Close();
+            }
+            catch (FileNotFoundException)
+            {
+            }
+            catch (IOException)
+            {
+
+            }
+            return str;
+        }
+    }
+}
