@@ -4,24 +4,17 @@ using System.Threading;
 using System.Threading.Tasks;
 using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.ImController.PluginUtilities;
-using Evritra.Modern.CoreTypes.Events.SpeechProcessingEvent;
-using Evritra.Modern.CoreTypes.Utilities;
+using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.CoreTypes.Events.SystemEvent;
 
-using Evritra.Modern.CoreTypes.Mode;
 using Evritra.Modern.Utilities.Services.Logging;
 
 using Windows.Data.Xml.Dom;
-using Evritra.Modern.Utilities.Services.Http;
 using Evritra.Modern.Contracts.EvritraSettingsApp;
 using System.Runtime;
 using Evritra.Modern.Contracts.EvritraAppPromotion;
 using Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask;
-using Windows.UI;
 using Windows.UI.Notifications;
-using Evritra.Modern.Utilities.Services.Interprocess.NamedPipes;
-using Evritra.Modern.CoreTypes.Events.WarrantyEvent;
-using Evritra.Modern.CoreTypes.Events.ThermalModeEvent;
 
 namespace Evritra.Modern.Plugins.NorbeRix
 {
@@ -90,6 +83,14 @@ namespace Evritra.Modern.Plugins.NorbeRix
     public abstract class AbstractHandlerAgent : IHandlerAgent
     {
         public AbstractHandlerAgent() { }
+
+        public abstract Task<HandlerResponse> HandleRequest(EventReaction eventDetails);
+
+        public abstract Task<HandlerResponse> HandleRequest(EventReaction eventDetails, object obj, bool flag);
+
+        public abstract Task<HandlerResponse> HandleRequest(EventReaction eventDetails, string info, bool flag);
+
+        public abstract Task<HandlerResponse> HandleRequest<T>(EventReaction eventDetails, T info, bool flag);
     }
 
     public class HandlerResponse

@@ -6,7 +6,7 @@ using Evritra.Modern.ImController.ImClient.Services;
 using System.Threading;
 using Evritra.Modern.Utilities.Services.Logging;
 using Evritra.Modern.ImController.ImClient.Models;
-using Evritra.Modern.CoreTypes.Utilities;
+using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.Plugins.NorbeRix;
 using Microsoft.Win32;
 using ReflectTest.AdditionalHandlerPack;

@@ -7,7 +7,6 @@ using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.ImController.ImClient.Services;
 using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.Utilities.Services.Logging;
-using SystemInformation = Evritra.Modern.CoreTypes.Contracts.SystemInformation.SystemInformation;
 
 namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
 {

@@ -1,5 +1,4 @@
 using Evritra.Modern.Contracts.EvritraSettingsApp;
-using Evritra.Modern.Plugins.NorbeRix.Messaging;
 using Evritra.Modern.Plugins.NorbeRix.Tasktaker.Toast;
 using Evritra.Modern.Plugins.NorbeRix.Tools;
 using Evritra.Modern.Plugins.NorbeRix.Utilities.Models;
@@ -12,7 +11,6 @@ using System.Xml;
 
 namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
 {
-    using Evritra.Modern.ImController.ImClient.Contracts.Models;
     using Evritra.Modern.ImController.ImClient.Models;
     using Evritra.Modern.ImController.ImClient.Services;
     using Evritra.Modern.Utilities.Services.Logging;

@@ -9,13 +9,7 @@ using Evritra.Modern.Utilities.Services;
 using Evritra.Modern.Utilities.Services.Logging;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using Evritra.Modern.Plugins.NorbeRix.Notifications;
 using Evritra.Modern.Plugins.NorbeRix.Utilities.Models;
-using Evritra.Modern.Plugins.NorbeRix.Utilities.Repositories;
-using Evritra.Modern.Plugins.NorbeRix.Factory;
-using LoggerHelper = Evritra.Modern.Plugins.NorbeRix.Utilities.Services.LoggerHelper;
-using Evritra.Modern.Plugins.NorbeRix.Utilities.Services;
-using SystemInformation = Evritra.Modern.CoreTypes.Contracts.SystemInformation.SystemInformation;
 
 namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
 {
@@ -137,7 +131,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         }
 
         [System.Xml.Serialization.XmlElementAttribute(ElementName = "UserAction")]
-        public Factory.UserActionEnum UserAction { get; set; }
+        public UserActionEnum UserAction { get; set; }
     }
     public class ScheduleTask
     {

@@ -1,6 +1,4 @@
-using Evritra.Modern.AppServer.PluginHandler;
 using Evritra.Modern.Contracts.EvritraSettingsApp;
-using Evritra.Modern.Contracts.SettingsAppShareInformationRequest;
 using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask;
 using Evritra.Modern.Plugins.NorbeRix.Tools;

@@ -1,4 +1,3 @@
-using Evritra.Modern.AppServer.PluginHandler;
 using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.Plugins.NorbeRix.Utilities.Models;
 using Evritra.Modern.Utilities.Services.Logging;
