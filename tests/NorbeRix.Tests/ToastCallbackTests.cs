@@ -46,7 +46,7 @@ namespace NorbeRix.Tests
         }
 
         [Fact]
-        public void ScheduledToastCallback_SetsTheUserActionOnTheLatestOperationOnly()
+        public async Task ScheduledToastCallback_SetsTheUserActionOnTheLatestOperationOnly()
         {
             Lay(RecordFile, "<ScheduleRecordList LastToastDatetime=\"2026-01-05T10:00:00\">"
                 + "<ScheduleRecord friendlyName=\"NightLight\" taskType=\"SendToast\"><OperationList>"
@@ -57,7 +57,7 @@ namespace NorbeRix.Tests
                 + "<OperationObj rangeNumber=\"1\"><OperateDatetime>2026-01-02T10:00:00</OperateDatetime><UserAction>ContractSent</UserAction></OperationObj>"
                 + "</OperationList></ScheduleRecord></ScheduleRecordList>", sign: false);
 
-            ToastCallbackTask.GetInstance().DoTask(Callback("isscheduled", "true", "name", "NightLight", "button", "button1"), TriggerType.RequestHandler).Wait();
+            await ToastCallbackTask.GetInstance().DoTask(Callback("isscheduled", "true", "name", "NightLight", "button", "button1"), TriggerType.RequestHandler);
 
             var operations = Record("NightLight").OperationList.Items;
             Assert.Equal(new[] { "Timeout", "Button1" }, operations.Select(o => o.UserAction.ToString()));

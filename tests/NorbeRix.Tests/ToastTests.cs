@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Evritra.Modern.Contracts.EvritraAppPromotion;
 using Evritra.Modern.Contracts.EvritraSettingsApp;
@@ -84,12 +85,12 @@ namespace NorbeRix.Tests
         }
 
         [Fact]
-        public void ToastArgumentsFileWhoseSignedContentWasAltered_ShowsNoToast()
+        public async Task ToastArgumentsFileWhoseSignedContentWasAltered_ShowsNoToast()
         {
             var file = LayToastArguments();
             File.WriteAllText(file, File.ReadAllText(file).Replace("Turn on", "Turn off"));
 
-            ToastTask.GetInstance().DoTask(PromotionRequest("SendToastNotification", Settings("FriendlyName", "NightLight", "Resourcefile", ResourceFile)), TriggerType.RequestHandler).Wait();
+            await ToastTask.GetInstance().DoTask(PromotionRequest("SendToastNotification", Settings("FriendlyName", "NightLight", "Resourcefile", ResourceFile)), TriggerType.RequestHandler);
 
             Assert.Empty(ToastNotificationManager.History.GetHistory(AppId));
         }

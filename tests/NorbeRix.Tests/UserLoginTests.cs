@@ -82,7 +82,7 @@ namespace NorbeRix.Tests
         }
 
         [Fact]
-        public void DueToastTasks_ShowOneToastARun_AndRecordToastSent()
+        public void DueToastTasks_ShowOneToastARunAndNoneWithinTwoHours_AndRecordToastSent()
         {
             LayToastArguments();
             var promotion = EvritraAppPromotionContractConstants.Get;
@@ -96,6 +96,11 @@ namespace NorbeRix.Tests
             Assert.Equal("true", Arguments(toast, "launch")["isscheduled"]);
             Assert.Equal("NightLight", Arguments(toast, "launch")["name"]);
             Assert.Equal(new[] { "1:ToastSent" }, Actions("NightLight"));
+            Assert.Empty(Actions("Eyecare"));
+
+            // A later login within two hours of that toast shows none.
+            Run();
+            Assert.Single(ToastNotificationManager.History.GetHistory(AppId));
             Assert.Empty(Actions("Eyecare"));
         }
 
