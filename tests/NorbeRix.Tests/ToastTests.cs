@@ -21,19 +21,26 @@ namespace NorbeRix.Tests
 {
     public class ToastTests : Sandbox
     {
+        // The display language is name; the regional formatting stays French, so text picked by
+        // the formatting culture shows.
         private static void InCulture(string name, Action action)
         {
-            var previous = Thread.CurrentThread.CurrentCulture;
-            var previousDefault = CultureInfo.DefaultThreadCurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(name);
+            var previous = Thread.CurrentThread.CurrentUICulture;
+            var previousDefault = CultureInfo.DefaultThreadCurrentUICulture;
+            var previousFormat = Thread.CurrentThread.CurrentCulture;
+            var previousDefaultFormat = CultureInfo.DefaultThreadCurrentCulture;
+            Thread.CurrentThread.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(name);
+            Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
             try
             {
                 action();
             }
             finally
             {
-                Thread.CurrentThread.CurrentCulture = previous;
-                CultureInfo.DefaultThreadCurrentCulture = previousDefault;
+                Thread.CurrentThread.CurrentUICulture = previous;
+                CultureInfo.DefaultThreadCurrentUICulture = previousDefault;
+                Thread.CurrentThread.CurrentCulture = previousFormat;
+                CultureInfo.DefaultThreadCurrentCulture = previousDefaultFormat;
             }
         }
 
@@ -99,6 +106,7 @@ namespace NorbeRix.Tests
         public void OlderRequestWithoutFriendlyName_ShowsTheMessageFileStrings()
         {
             Lay(Path.Combine(PathConfig.NorbeRix, "Messages.xml"), "<ToastMessages><Message><Notification>ColorTemperatureChange</Notification><Descriptions>"
+                + "<Description lang=\"fr\" button=\"Ouvrir\">Couleurs changées</Description>"
                 + "<Description lang=\"en\" button=\"Open settings\">Colors were changed</Description></Descriptions></Message></ToastMessages>");
 
             InCulture("en-US", () => ToastTask.GetInstance().DoTask(PromotionRequest("SendToastNotification", Settings("Resourcefile", @"NorbeRix\Messages.xml")), TriggerType.RequestHandler).Wait());

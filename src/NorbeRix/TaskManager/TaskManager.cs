@@ -109,7 +109,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.TaskManager
             try
             {
                 // The delay and DoTask run on a pool thread, so this sleep does not block the
-                // caller. Exceptions from them are swallowed.
+                // caller. Exceptions from them are logged.
                 await System.Threading.Tasks.Task.Run(() =>
                 {
                     Thread.Sleep(TimeSpan.FromSeconds(Utilities.Models.TimeConstant.delay_second));
@@ -117,8 +117,10 @@ namespace Evritra.Modern.Plugins.NorbeRix.TaskManager
                     Tasktaker.ScheduleTask.ScheduleTask.GetInstance().DoTask(TriggerType.UserLoginEvent);
                 });
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                Logger.Log(Logger.LogSeverity.Error, "------> Exception caught when run the scheduled task in user-login event handler: " + ex.Message);
+            }
 
             // HasKeepAliveMinutes is true here. The toast handlers send their keep-alive with the
             // flag false.

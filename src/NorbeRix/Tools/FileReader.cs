@@ -16,10 +16,11 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tools
             {
                 // With BOM detection on, a byte-order mark picks the encoding; without one, UTF-8
                 // is used.
-                StreamReader streamReader = new StreamReader(filePath, true);
-                var s = streamReader.ReadToEnd();
-                str = str + s;
-                streamReader.Close();
+                using (StreamReader streamReader = new StreamReader(filePath, true))
+                {
+                    var s = streamReader.ReadToEnd();
+                    str = str + s;
+                }
             }
             catch (FileNotFoundException)
             {

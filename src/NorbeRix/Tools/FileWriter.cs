@@ -25,12 +25,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tools
                 // Deleting first makes OpenOrCreate start from an empty file, so a shorter message
                 // leaves no tail of older content. Deleting a missing file does not throw.
                 File.Delete(file);
-                FileStream fileStream = new FileStream(file, FileMode.OpenOrCreate);
-                StreamWriter streamWriter = new StreamWriter(fileStream);
-                streamWriter.WriteLine(message);
-                streamWriter.Flush();
-                streamWriter.Close();
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(file, FileMode.OpenOrCreate))
+                using (StreamWriter streamWriter = new StreamWriter(fileStream))
+                {
+                    streamWriter.WriteLine(message);
+                    streamWriter.Flush();
+                }
             }
             catch (FileNotFoundException)
             {
@@ -65,12 +65,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tools
             try
             {
                 File.Delete(file);
-                FileStream fileStream = new FileStream(file, FileMode.OpenOrCreate);
-                StreamWriter streamWriter = new StreamWriter(fileStream);
-                streamWriter.WriteLine(message);
-                streamWriter.Flush();
-                streamWriter.Close();
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(file, FileMode.OpenOrCreate))
+                using (StreamWriter streamWriter = new StreamWriter(fileStream))
+                {
+                    streamWriter.WriteLine(message);
+                    streamWriter.Flush();
+                }
             }
             catch (FileNotFoundException)
             {

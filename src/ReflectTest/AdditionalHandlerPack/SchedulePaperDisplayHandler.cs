@@ -111,6 +111,7 @@ namespace ReflectTest.AdditionalHandlerPack
                     // catch then skips this check, and the folder check still runs.
                     RegistryKey localKey1 = Registry.CurrentUser.OpenSubKey(registryPath);
                     var obj1 = localKey1.GetValue("IsScheduled");
+                    localKey1.Dispose();
                     // Compared as text, so any stored value whose ToString is "True" in any case
                     // counts as already scheduled.
                     if (obj1 != null && obj1.ToString().Equals("True", StringComparison.OrdinalIgnoreCase))
@@ -160,6 +161,7 @@ namespace ReflectTest.AdditionalHandlerPack
             var CurrentMinorVersionNumber = windowsVersionKey.GetValue("CurrentMinorVersionNumber");
             var CurrentBuildNumber = windowsVersionKey.GetValue("CurrentBuildNumber");
             var UBR = windowsVersionKey.GetValue("UBR");
+            windowsVersionKey.Dispose();
             // Example: 10, 0, "17763" and 1234 give "10.0.17763.1234". A missing value leaves an
             // empty part such as "10.0.17763.", which the Version constructor rejects by throwing.
             var VersionCode = $"{CurrentMajorVersionNumber}.{CurrentMinorVersionNumber}.{CurrentBuildNumber}.{UBR}";

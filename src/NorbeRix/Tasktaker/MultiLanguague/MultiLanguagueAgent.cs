@@ -11,8 +11,8 @@ using System.Globalization;
 namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
 {
     /// <summary>
-    /// Picks a localized string from a resource model according to the current thread culture. The
-    /// only instance comes from GetInstance.
+    /// Picks a localized string from a resource model according to the current thread UI
+    /// culture. The only instance comes from GetInstance.
     /// </summary>
     public class MultiLanguagueAgent
     {
@@ -68,8 +68,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                 ResourceStringModel ResouceStrModel = model;
 
                 // Get current CultureInfo
-                CultureInfo info = Thread.CurrentThread.CurrentCulture;
-                // This is CurrentCulture, the formatting culture, not CurrentUICulture.
+                CultureInfo info = Thread.CurrentThread.CurrentUICulture;
                 string curLang = info.Name;
                 string curIso = info.TwoLetterISOLanguageName;
 
@@ -147,7 +146,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
 
         /// <summary>
         /// Returns default(T), which is null for classes, when the file cannot be read or does not
-        /// deserialize. Neither failure is logged.
+        /// deserialize. Either failure is logged with its cause.
         /// </summary>
         private T ReadAndDeserializeXmlFileToObject<T>(string xmlFilePath)
         {
@@ -161,9 +160,9 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                 {
                     result = Serializer.Deserialize<T>(messageText);
                 }
-                catch { }
+                catch (Exception ex) { Logger.Log(Logger.LogSeverity.Error, "MultiLanguagueAgent.ReadAndDeserializeXmlFileToObject(): Exception caught when deserialize " + xmlFilePath + ": " + ex.Message); }
             }
-            catch { }
+            catch (Exception ex) { Logger.Log(Logger.LogSeverity.Error, "MultiLanguagueAgent.ReadAndDeserializeXmlFileToObject(): Exception caught when read " + xmlFilePath + ": " + ex.Message); }
 
             return result;
         }

@@ -1,4 +1,5 @@
 using Evritra.Modern.Plugins.EvritraSettingsAppPlugin.Tasktaker.ScheduleTask.AdditionalHandlerPack;
+using Evritra.Modern.Utilities.Services.Logging;
 using System;
 
 namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
@@ -17,13 +18,13 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         {
             try
             {
-                // If creation fails the handler stays null, and a later call to GetCapability
-                // throws a NullReferenceException.
+                // If creation fails the cause is logged and the handler stays null, and a later
+                // call to GetCapability throws a NullReferenceException.
                 this.handler = ReflectFactory.Create<ReflectTest.AdditionalHandlerPack.IAdditionalHandler>(classFullPath);
             }
             catch (Exception ex)
             {
-
+                Logger.Log(Logger.LogSeverity.Error, "=====AdditionalHandlerAgent.Create=====> Exception caught when create the handler " + classFullPath + ": " + ex.Message);
             }
         }
         public bool GetCapability()

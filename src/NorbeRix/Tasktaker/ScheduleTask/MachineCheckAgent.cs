@@ -138,8 +138,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
 
                 var task = PutRequest(contract);
                 // PutRequest catches its own exceptions and returns null, so a failed or cancelled
-                // request reaches the null check below rather than throwing here.
-                task.Wait(TimeSpan.FromSeconds(5));
+                // request reaches the null check below rather than throwing here. A request that
+                // takes longer than five seconds counts as no information.
+                if (!task.Wait(TimeSpan.FromSeconds(5)))
+                {
+                    return result;
+                }
 
                 var response = task.Result;
                 // A missing link anywhere in the response chain is treated as no information.
@@ -192,11 +196,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
             {
                 // The token cancels the broker request after 30 seconds. The resulting exception
                 // is caught below, which turns it into a null response.
-                var source = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-
-                var response = await BrokerRequestAgent.MakeRequestAsync(contract, ResponseFunction, source.Token);
-                var brokerResponse = await response.ResponseRetreivalTask;
-                finalResponse = brokerResponse;
+                using (var source = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                {
+                    var response = await BrokerRequestAgent.MakeRequestAsync(contract, ResponseFunction, source.Token);
+                    var brokerResponse = await response.ResponseRetreivalTask;
+                    finalResponse = brokerResponse;
+                }
             }
             catch (Exception ex)
             {

@@ -163,13 +163,15 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
             Logger.Log(Logger.LogSeverity.Info, "======ScheduleTask: enter HandleScheduleTask=========>");
 
             ScheduleAgent _scheduleAngent = new ScheduleAgent();
-            // Exceptions from Execute are discarded, so a trigger always gets its response.
+            // Exceptions from Execute are logged and not rethrown, so a trigger always gets its
+            // response.
             try
             {
                 _scheduleAngent.Execute();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Log(Logger.LogSeverity.Error, "======ScheduleTask: HandleScheduleTask=========> Exception caught when execute the scheduled task: " + ex.Message);
             }
         }
 

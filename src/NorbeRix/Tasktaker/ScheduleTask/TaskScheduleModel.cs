@@ -266,7 +266,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         /// <summary>
         /// DateTime Format
         /// </summary>
-        internal static readonly string DateTimeFormat = "yyyy-MM-ddTHH:mm:ss";
+        internal static readonly string DateTimeFormat = "yyyy-MM-ddTHH:mm:sszzz";
 
         /// <summary>
         /// DateTime Format

@@ -63,7 +63,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.Toast
         {
             string[] strs = new string[3] { "", "", "" };
 
-            var culture = Thread.CurrentThread.CurrentCulture;
+            var culture = Thread.CurrentThread.CurrentUICulture;
             var lang = culture.Name;
             var iso = culture.TwoLetterISOLanguageName;
 

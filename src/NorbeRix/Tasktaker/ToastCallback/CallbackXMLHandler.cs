@@ -66,7 +66,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                 if (cmd.Name.ToLower().Trim() == userCommandName.ToLower().Trim())
                 {
                     // A failing request ends the remaining requests for that command, and the
-                    // exception is discarded without logging.
+                    // exception is logged.
                     try
                     {
                         foreach (var contractRequestWrapper in cmd.Callback.ContractList.Items)
@@ -77,7 +77,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                     }
                     catch (Exception ex)
                     {
-
+                        Logger.Log(Logger.LogSeverity.Error, "CallbackXMLHandler: Exception caught when send the contracts for " + userCommandName + ": " + ex.Message);
                     }
                 }
             }

@@ -30,13 +30,16 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             try
             {
                 // Each request gets 30 seconds before the token cancels it.
-                var cancelToken = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                var requestTaks = await BrokerRequestAgent.MakeRequestAsync(contractRequest, ResponseFunction, cancelToken.Token);
-                var response = await requestTaks.ResponseRetreivalTask;
-                return response;
+                using (var cancelToken = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                {
+                    var requestTaks = await BrokerRequestAgent.MakeRequestAsync(contractRequest, ResponseFunction, cancelToken.Token);
+                    var response = await requestTaks.ResponseRetreivalTask;
+                    return response;
+                }
             }
             catch (Exception e)
             {
+                Logger.Log(Logger.LogSeverity.Error, "ContractRequestSender.PutRequestAsync: Exception caught when sending the contract: " + e.Message);
                 return null;
             }
         }

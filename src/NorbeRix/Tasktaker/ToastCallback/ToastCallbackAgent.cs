@@ -29,9 +29,9 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                 return;
             }
 
-            // A missing "isscheduled" key makes FirstOrDefault return null and throw; a value
-            // other than "true" or "false" also throws in Convert.ToBoolean.
-            var isScheduled = Convert.ToBoolean(requestList.List.Items.Where(s => s.Key.Equals("isscheduled", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().Value);  //the param has already been validate for empty.
+            // A missing "isscheduled" key counts as false; a value other than "true" or "false"
+            // throws in Convert.ToBoolean.
+            var isScheduled = Convert.ToBoolean(requestList.List.Items.Where(s => s.Key.Equals("isscheduled", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.Value);  //the param has already been validate for empty.
 
             if (!isScheduled)
             {
@@ -44,7 +44,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
         }
         private void ExecuteCallbackFromOtherPlugin(EvritraSettingsAppRequest requestList)
         {
-            var isCallback = requestList.List.Items.Where(s => s.Key.Equals("iscallback", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().Value;
+            var isCallback = requestList.List.Items.Where(s => s.Key.Equals("iscallback", StringComparison.OrdinalIgnoreCase)).FirstOrDefault()?.Value;
             if ("true".Equals(isCallback, StringComparison.OrdinalIgnoreCase))
             {
                 var xmlFilePath = requestList.List.Items.Where(s => s.Key.Equals("path", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().Value;
@@ -102,8 +102,8 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             scheduleRecordList.LastToastDatetime = originalRecordList.LastToastDatetime;
 
             bool isUpdated = false;
-            // An exception in one record is logged and that record is dropped from the rebuilt
-            // list, so a later write loses it.
+            // An exception in one record is logged and that record is kept unchanged in the
+            // rebuilt list.
             foreach (var record in originalRecordList.List)
             {
                 try
@@ -142,8 +142,11 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                                     isUpdated = true;
                                     scheduleRecordList.LastToastDatetime = DateTime.Now;
                                     // If several operations share the highest range number, this
-                                    // record is added once for each of them.
-                                    scheduleRecordList.List.Add(newScheduleRecord);
+                                    // record is still added only once.
+                                    if (!scheduleRecordList.List.Contains(newScheduleRecord))
+                                    {
+                                        scheduleRecordList.List.Add(newScheduleRecord);
+                                    }
                                     Logger.Log(Logger.LogSeverity.Info, "=======ToastCallbackAgent.Execute=====>record and operation updated for : " + pluginUniqueName + ", user action  is " + userAction + ", current range number is " + targetRangeNumber);
                                 }
                             }
@@ -172,6 +175,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                 catch (Exception ex)
                 {
                     Logger.Log(Logger.LogSeverity.Error, "Exception caught in ExecuteScheduledTaskCallback: " + ex.Message);
+                    scheduleRecordList.List.Add(record);
                 }
             }
 
@@ -202,7 +206,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogSeverity.Info, "ToastCallbackAgent.SerializeAndWriteObjectToXmlFile: Exception caught when try to update the record file.");
+                Logger.Log(Logger.LogSeverity.Info, "ToastCallbackAgent.SerializeAndWriteObjectToXmlFile: Exception caught when try to update the record file: " + ex.Message);
             }
         }
         private string Replace16To8(string source)
