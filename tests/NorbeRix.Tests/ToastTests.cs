@@ -79,14 +79,14 @@ namespace NorbeRix.Tests
             var model = new ResourceStringModel();
             model.ResourceStringList.List.AddRange(new[]
             {
-                new ResourceString { Key = "zh-TW", Vaule = "traditional" },
-                new ResourceString { Key = "zh-CN", Vaule = "simplified" },
+                new ResourceString { Key = "zh-TW", Value = "traditional" },
+                new ResourceString { Key = "zh-CN", Value = "simplified" },
             });
             Func<string> read = () => MultiLanguagueAgent.GetInstance().GetStringFromResource(model);
 
             InCulture("zh-CN", () => Assert.Equal("simplified", read()));
             InCulture("zh-SG", () => Assert.Throws<Exception>(read));
-            model.ResourceStringList.List.Add(new ResourceString { Key = "en", Vaule = "english" });
+            model.ResourceStringList.List.Add(new ResourceString { Key = "en", Value = "english" });
             InCulture("zh-SG", () => Assert.Equal("english", read()));
             InCulture("fr-FR", () => Assert.Equal("english", read()));
         }

@@ -119,7 +119,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                     }
                     // When no "en" entry exists, value is null here and the read ends in the
                     // generic exception below.
-                    text = value.Vaule;
+                    text = value.Value;
 
                 }
                 else

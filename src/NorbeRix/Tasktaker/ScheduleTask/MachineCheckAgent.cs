@@ -220,13 +220,13 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         /// element.
         /// </summary>
         [System.Xml.Serialization.XmlIgnoreAttribute()]
-        public System.DateTimeOffset FirstBlood { get; set; }
+        public System.DateTimeOffset FirstWakeupDatetime { get; set; }
 
         /// <summary>
         /// Written with Constants.DateTimeFormat in the invariant culture, and empty while
-        /// FirstBlood is DateTimeOffset.MinValue. On reading, empty or whitespace text leaves
-        /// FirstBlood unchanged. Other text goes through DateTimeOffset.Parse, which throws if it
-        /// cannot parse it.
+        /// FirstWakeupDatetime is DateTimeOffset.MinValue. On reading, empty or whitespace text
+        /// leaves FirstWakeupDatetime unchanged. Other text goes through DateTimeOffset.Parse,
+        /// which throws if it cannot parse it.
         /// </summary>
         [System.Xml.Serialization.XmlElementAttribute("FirstWakeupDatetime", IsNullable = true)]
         public string XmlDateCreatedDoNotUse
@@ -236,9 +236,9 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                 string xmlDateCreated = string.Empty;
 
                 // Only set the value if it has been defined
-                if (FirstBlood != DateTimeOffset.MinValue)
+                if (FirstWakeupDatetime != DateTimeOffset.MinValue)
                 {
-                    xmlDateCreated = FirstBlood.ToString(Constants.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
+                    xmlDateCreated = FirstWakeupDatetime.ToString(Constants.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return xmlDateCreated;
             }
@@ -246,7 +246,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
             set
             {
                 if (!string.IsNullOrWhiteSpace(value))
-                    FirstBlood = DateTimeOffset.Parse(value);
+                    FirstWakeupDatetime = DateTimeOffset.Parse(value);
             }
         }
     }
@@ -273,6 +273,6 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         /// The element's text content becomes this value, and Key comes from the attribute.
         /// </summary>
         [System.Xml.Serialization.XmlTextAttribute()]
-        public string Vaule { get; set; }
+        public string Value { get; set; }
     }
 }

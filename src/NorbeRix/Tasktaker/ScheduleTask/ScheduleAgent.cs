@@ -37,12 +37,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         private string ScheduledTaskStartTimeXmlFile;
 
         // the datetime for the first time of excuting the scheduled task
-        private DateTimeOffset firstBlood;
+        private DateTimeOffset firstWakeupDatetime;
 
         public ScheduleAgent()
         {
             this._scheduledRecordWrite = new ScheduleRecordList();
-            this.firstBlood = DateTimeOffset.Now;
+            this.firstWakeupDatetime = DateTimeOffset.Now;
             this.scheduledTaskModelXmlFile = PathConfig.FileFolder + "\\WakeUpSchedule.xml";
             this.scheduledRecordListFolder = PathConfig.LocalAppData + "\\Evritra\\ImController\\PluginData\\ScheduledTask\\";
             this.scheduledRecordListXmlFile = Path.Combine(this.scheduledRecordListFolder, "ScheduleRecord.xml");
@@ -336,23 +336,23 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                 if (File.Exists(this.ScheduledTaskStartTimeXmlFile))
                 {
                     ScheduledTaskStartTimeModel startTimeModel = this.ReadXmlFileAndDeserialize<ScheduledTaskStartTimeModel>(this.ScheduledTaskStartTimeXmlFile);
-                    this.firstBlood = startTimeModel.FirstBlood;
-                    Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask: ScheduleAgent.Excute()=====>Successfully got the start point time: " + this.firstBlood.ToString("yyyy-MM-dd hh:mm:ss"));
+                    this.firstWakeupDatetime = startTimeModel.FirstWakeupDatetime;
+                    Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask: ScheduleAgent.Excute()=====>Successfully got the start point time: " + this.firstWakeupDatetime.ToString("yyyy-MM-dd hh:mm:ss"));
                 }
                 else
                 {
                     // On the first run, the constructor's current time becomes the permanent start
                     // point.
                     ScheduledTaskStartTimeModel startTimeModel = new ScheduledTaskStartTimeModel();
-                    startTimeModel.FirstBlood = this.firstBlood;
+                    startTimeModel.FirstWakeupDatetime = this.firstWakeupDatetime;
                     this.SerializeAndWriteObjectToXmlFile<ScheduledTaskStartTimeModel>(startTimeModel, this.ScheduledTaskStartTimeXmlFile);
-                    Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask: ScheduleAgent.Excute()=====>It's the first time the program running, start point time: " + this.firstBlood.ToString("yyyy-MM-dd hh:mm:ss"));
+                    Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask: ScheduleAgent.Excute()=====>It's the first time the program running, start point time: " + this.firstWakeupDatetime.ToString("yyyy-MM-dd hh:mm:ss"));
                 }
 
                 // This seeds the written record with the first-run time so LastToastDatetime is
                 // never left unset. If a record file exists, the value is later replaced with the
                 // stored LastToastDatetime, unless a toast has already been sent in this run.
-                this._scheduledRecordWrite.LastToastDatetime = this.firstBlood;
+                this._scheduledRecordWrite.LastToastDatetime = this.firstWakeupDatetime;
             }
             catch (Exception ex)
             {
@@ -429,12 +429,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
 
                     // step 4.2 check the time since the programm has been installed     
                     var now = DateTimeOffset.Now;
-                    var intevalTime = now.Subtract(this.firstBlood);
+                    var intevalTime = now.Subtract(this.firstWakeupDatetime);
                     // The first run of any task waits Offset[0] days, counted from the first time
                     // this agent ran. It is not counted from the last execution.
                     if (intevalTime.TotalDays < taskObject.Property.Offset[0])
                     {
-                        Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask=====>ScheduleAgent.Excute() start time is " + this.firstBlood + ", it hasn't reach the first time point to excute.");
+                        Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask=====>ScheduleAgent.Excute() start time is " + this.firstWakeupDatetime + ", it hasn't reach the first time point to excute.");
                         continue;
                     }
                     else

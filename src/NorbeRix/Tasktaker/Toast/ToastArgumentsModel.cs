@@ -95,12 +95,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.Toast
     {
         /// <summary>
         /// For example, &lt;ResourceString Key="Title"&gt;Hi&lt;/ResourceString&gt; gives Key
-        /// "Title" and Vaule "Hi".
+        /// "Title" and Value "Hi".
         /// </summary>
         [XmlAttribute(AttributeName = "Key")]
         public string Key { get; set; }
 
         [XmlText]
-        public string Vaule { get; set; }
+        public string Value { get; set; }
     }
 }

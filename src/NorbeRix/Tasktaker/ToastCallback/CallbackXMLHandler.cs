@@ -46,7 +46,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             // The file is read and its signature checked before any command runs; a null result
             // means unreadable mapping or failed signature and ends the callback silently.
             var toastCallbackMappingList = GetToastMappingList(filePath);
-            if (toastCallbackMappingList == null || !toastCallbackMappingList.ToasMappingList.Any())
+            if (toastCallbackMappingList == null || !toastCallbackMappingList.ToastMappingList.Any())
             {
                 return;
             }
@@ -54,7 +54,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             ContractRequestSender sender = new ContractRequestSender();
 
             // Only the first mapping in the file is used; any further mappings are ignored.
-            var toastCallbackMapping = toastCallbackMappingList.ToasMappingList.FirstOrDefault();
+            var toastCallbackMapping = toastCallbackMappingList.ToastMappingList.FirstOrDefault();
             if (!toastCallbackMapping.CmdList.List.Any())
             {
                 return;

@@ -14,11 +14,11 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
     {
         public ToastCallbackMappingList()
         {
-            ToasMappingList = new List<ToastCallbackMapping>();
+            ToastMappingList = new List<ToastCallbackMapping>();
         }
 
         [XmlElement("ToastMapping", Form = System.Xml.Schema.XmlSchemaForm.Unqualified, IsNullable = true)]
-        public List<ToastCallbackMapping> ToasMappingList { get; set; }
+        public List<ToastCallbackMapping> ToastMappingList { get; set; }
     }
 
     [XmlType(AnonymousType = true)]
