@@ -57,12 +57,12 @@ namespace Evritra.Modern.Plugins.NorbeRix
         /// <summary>
         /// C:\Users\%UserName%\AppData\Local\Packages
         /// </summary>
-        public static string EvritraSettingsDataContainerFoler = Path.Combine(LocalAppData, "Packages");
+        public static string EvritraSettingsDataContainerFolder = Path.Combine(LocalAppData, "Packages");
 
         /// <summary>
         /// C:\Users\%UserName%\AppData\Local\Packages\EvritraCorporation.EvritraSettings_4642shxvsv8s2
         /// </summary>
-        public static string EvritraSettingsDataFolder = Path.Combine(EvritraSettingsDataContainerFoler, "EvritraCorporation.EvritraSettings_4642shxvsv8s2");
+        public static string EvritraSettingsDataFolder = Path.Combine(EvritraSettingsDataContainerFolder, "EvritraCorporation.EvritraSettings_4642shxvsv8s2");
 
         /// <summary>
         /// C:\Users\%UserName%\AppData\Local\Packages\EvritraCorporation.EvritraSettings_4642shxvsv8s2\LocalState
@@ -77,7 +77,7 @@ namespace Evritra.Modern.Plugins.NorbeRix
         /// <summary>
         /// C:\ProgramData\Evritra\ImController\Plugins\NorbeRix\x64\ToastResources
         /// </summary>
-        public static string FileFolderFoastToastApp = NorbeRix + @"\x64\ToastResources";
+        public static string FileFolderForToastApp = NorbeRix + @"\x64\ToastResources";
     }
 
     public abstract class AbstractHandlerAgent : IHandlerAgent

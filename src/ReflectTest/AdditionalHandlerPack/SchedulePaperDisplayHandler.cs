@@ -80,8 +80,8 @@ namespace ReflectTest.AdditionalHandlerPack
                 
                 // A response whose Task, ContractResponse or Data is missing throws here and ends
                 // in the outer catch, which returns false.
-                var capacityResponse = Serializer.Deserialize<VisionProtectionContract.CapabilityResponse>(response.Task.ContractResponse.Response.Data);
-                var capabilityList = capacityResponse.List.Items;
+                var capabilityResponse = Serializer.Deserialize<VisionProtectionContract.CapabilityResponse>(response.Task.ContractResponse.Response.Data);
+                var capabilityList = capabilityResponse.List.Items;
                
                 if (!capabilityList.Any())
                 {
@@ -109,12 +109,12 @@ namespace ReflectTest.AdditionalHandlerPack
                     string registryPath = @"SOFTWARE\Evritra\ImController\PluginData\EvritraVisionProtectionPlugin";
                     // If the key is absent, OpenSubKey returns null and GetValue throws. The empty
                     // catch then skips this check, and the folder check still runs.
-                    RegistryKey localKey1 = Registry.CurrentUser.OpenSubKey(registryPath);
-                    var obj1 = localKey1.GetValue("IsScheduled");
-                    localKey1.Dispose();
+                    RegistryKey pluginDataKey = Registry.CurrentUser.OpenSubKey(registryPath);
+                    var isScheduledValue = pluginDataKey.GetValue("IsScheduled");
+                    pluginDataKey.Dispose();
                     // Compared as text, so any stored value whose ToString is "True" in any case
                     // counts as already scheduled.
-                    if (obj1 != null && obj1.ToString().Equals("True", StringComparison.OrdinalIgnoreCase))
+                    if (isScheduledValue != null && isScheduledValue.ToString().Equals("True", StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Log(Logger.LogSeverity.Info, "=========SchedulePaperDisplayHandler: GetCapability=======> the value of IsSchedule is True, meaning that user has knowm this feture, return false ");
                         isCapable  = false;

@@ -44,8 +44,8 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
 
                 Logger.Log(Logger.LogSeverity.Debug, "===========MultiLanguagueAgent.GetString(): strings file path: " + resourceFilePath);
 
-                ResourceStringModel resouceStrModel = ReadAndDeserializeXmlFileToObject<ResourceStringModel>(resourceFilePath);
-                text = GetStringFromResource(resouceStrModel);
+                ResourceStringModel resourceStringModel = ReadAndDeserializeXmlFileToObject<ResourceStringModel>(resourceFilePath);
+                text = GetStringFromResource(resourceStringModel);
 
             }
             catch (Exception)
@@ -79,7 +79,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                 if (ResouceStrModel != null)
                 {
                     // Case-insensitive substring test, so key "zh-CN" matches ISO "zh".
-                    List<ResourceString> lList = ResouceStrModel.ResourceStringList.List.FindAll(x =>
+                    List<ResourceString> isoMatches = ResouceStrModel.ResourceStringList.List.FindAll(x =>
                     {
                         if (x.Key.IndexOf(curIso, StringComparison.OrdinalIgnoreCase) != -1)
                         {
@@ -92,12 +92,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                     });
 
 
-                    if (lList != null && lList.Count > 0)
+                    if (isoMatches != null && isoMatches.Count > 0)
                     {
-                        if (lList.Count > 1)
+                        if (isoMatches.Count > 1)
                         {
                             Logger.Log(Logger.LogSeverity.Debug, "===========MultiLanguagueAgent.GetString(): more than one strings for iso = " + curIso + ", lang = " + curLang + " will be select");
-                            value = lList.Find((s) => s.Key.Equals(curLang, StringComparison.OrdinalIgnoreCase));
+                            value = isoMatches.Find((s) => s.Key.Equals(curLang, StringComparison.OrdinalIgnoreCase));
 
                             // With no exact full-name match among several ISO matches, this falls
                             // back to "en" rather than taking the first ISO match.
@@ -109,7 +109,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                         }
                         else
                         {
-                            value = lList[0];
+                            value = isoMatches[0];
                         }
                     }
                     else

@@ -393,7 +393,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                 {
                     var recordFit = true;
                     var exceptionTriggered = false;
-                    var mostTimeExecut = 0;
+                    var mostExecutionTimes = 0;
                     var operationNumberForExecution = 0;
                     var machineIsAvailableForExecution = true;
                     ScheduleRecord record = null;
@@ -412,12 +412,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                     // run. A task with no Offset entries is skipped.
                     if (taskObject.Property.Offset != null && taskObject.Property.Offset.Any())
                     {
-                        mostTimeExecut = taskObject.Property.Offset.Count();
-                        Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====> The most execute times is " + mostTimeExecut + " for the task " + taskObject.Property.FriendlyName);
+                        mostExecutionTimes = taskObject.Property.Offset.Count();
+                        Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====> The most execute times is " + mostExecutionTimes + " for the task " + taskObject.Property.FriendlyName);
 
-                        if (mostTimeExecut <= 0)
+                        if (mostExecutionTimes <= 0)
                         {
-                            Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====> The most execute times is " + mostTimeExecut + " , the task " + taskObject.Property.FriendlyName + " will not be executed. continue!");
+                            Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====> The most execute times is " + mostExecutionTimes + " , the task " + taskObject.Property.FriendlyName + " will not be executed. continue!");
                             continue;
                         }
                     }
@@ -429,10 +429,10 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
 
                     // step 4.2 check the time since the programm has been installed     
                     var now = DateTimeOffset.Now;
-                    var intevalTime = now.Subtract(this.firstWakeupDatetime);
+                    var intervalTime = now.Subtract(this.firstWakeupDatetime);
                     // The first run of any task waits Offset[0] days, counted from the first time
                     // this agent ran. It is not counted from the last execution.
-                    if (intevalTime.TotalDays < taskObject.Property.Offset[0])
+                    if (intervalTime.TotalDays < taskObject.Property.Offset[0])
                     {
                         Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask=====>ScheduleAgent.Excute() start time is " + this.firstWakeupDatetime + ", it hasn't reach the first time point to excute.");
                         continue;
@@ -472,9 +472,9 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                                     Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====>The task " + taskObject.Property.FriendlyName + " has been executed for " + operationNumberForExecution + " times.");
 
                                     // 1.no need to do it any more
-                                    if (operationNumberForExecution >= mostTimeExecut)
+                                    if (operationNumberForExecution >= mostExecutionTimes)
                                     {
-                                        Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====>The task " + taskObject.Property.FriendlyName + " has been executed for " + operationNumberForExecution + " times. Its most executed times that can be executed is " + mostTimeExecut + ", remain the record and continue!");
+                                        Logger.Log(Logger.LogSeverity.Info, "=====ScheduleAgent: ScheduleAgent.Excute()=====>The task " + taskObject.Property.FriendlyName + " has been executed for " + operationNumberForExecution + " times. Its most executed times that can be executed is " + mostExecutionTimes + ", remain the record and continue!");
                                         recordFit = true;
                                         // A task that has reached its limit is still copied
                                         // forward. The record file is rebuilt only from
@@ -563,11 +563,11 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                                             record = new ScheduleRecord();
                                             record.FriendlyName = taskObject.Property.FriendlyName;
                                             record.TaskType = taskObject.Property.TaskType;
-                                            OperationObj operation1 = new OperationObj();
-                                            operation1.UserAction = UserActionEnum.Failure;
-                                            operation1.OperateDatetime = DateTime.Now;
-                                            operation1.RangeNumber = operationNumberForExecution;
-                                            record.OperationList.Items.Add(operation1);
+                                            OperationObj failedOperation = new OperationObj();
+                                            failedOperation.UserAction = UserActionEnum.Failure;
+                                            failedOperation.OperateDatetime = DateTime.Now;
+                                            failedOperation.RangeNumber = operationNumberForExecution;
+                                            record.OperationList.Items.Add(failedOperation);
                                             this._scheduledRecordWrite.List.Add(record);
                                             hasRecordChanged = true;
                                             continue;
@@ -637,19 +637,19 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                             record.TaskType = taskObject.Property.TaskType;
                         }
 
-                        var canTaskBeExcuted = true;
+                        var canTaskBeExecuted = true;
 
                         // step 4.5  start a task
                         // 4.5.1 check the interval between toasts when the task is toast task
                         if (taskObject.Property.TaskType == TaskTypeEnum.SendToast)
                         {
-                            bool timeInterval = this.IsTimeIntervalOkBetweentTwoToast();
+                            bool timeInterval = this.IsTimeIntervalOkBetweenTwoToasts();
                             // At most one toast is sent per run, and none within 2 hours of the
                             // last toast stored in the record file. A toast sent earlier in this
                             // run is caught by hasToasted rather than by the interval check.
                             if (this.hasToasted || !timeInterval)
                             {
-                                canTaskBeExcuted = false;
+                                canTaskBeExecuted = false;
                                 Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask====ScheduleAgent.Excute()  there is toast sent within 2 hours or there is a toast sent in this call" + taskObject.Property.FriendlyName ?? "");
 
                                 // set record for the current operation
@@ -664,7 +664,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                         }
 
                         // 4.5.2 create action information
-                        if (canTaskBeExcuted)
+                        if (canTaskBeExecuted)
                         {
                             OperationObj operation = new OperationObj();
                             if (machineIsAvailableForExecution)
@@ -756,7 +756,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                             OperationObj operation = new OperationObj();
                             operation.UserAction = UserActionEnum.Failure;
                             operation.OperateDatetime = DateTime.Now;
-                            operation.RangeNumber = mostTimeExecut;
+                            operation.RangeNumber = mostExecutionTimes;
                             record.OperationList.Items.Add(operation);
                             hasRecordChanged = true;
                         }
@@ -839,7 +839,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         /// Without a record file there is no previous toast, so the interval check passes. A read
         /// error blocks the toast.
         /// </summary>
-        private bool IsTimeIntervalOkBetweentTwoToast()
+        private bool IsTimeIntervalOkBetweenTwoToasts()
         {
             bool toastTimeInterval = true;
             if (this._scheduledRecordRead != null)

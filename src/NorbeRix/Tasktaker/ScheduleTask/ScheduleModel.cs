@@ -162,12 +162,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
         {
             Logger.Log(Logger.LogSeverity.Info, "======ScheduleTask: enter HandleScheduleTask=========>");
 
-            ScheduleAgent _scheduleAngent = new ScheduleAgent();
+            ScheduleAgent scheduleAgent = new ScheduleAgent();
             // Exceptions from Execute are logged and not rethrown, so a trigger always gets its
             // response.
             try
             {
-                _scheduleAngent.Execute();
+                scheduleAgent.Execute();
             }
             catch (Exception ex)
             {

@@ -18,7 +18,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.Toast
 
         public static MessageReadHelper GetInstance()
         {
-            return SingletonNested.intance;
+            return SingletonNested.instance;
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.Toast
             return strs;
         }
 
-        private class SingletonNested { internal static readonly MessageReadHelper intance = new MessageReadHelper(); }
+        private class SingletonNested { internal static readonly MessageReadHelper instance = new MessageReadHelper(); }
     }
 
     /// <summary>

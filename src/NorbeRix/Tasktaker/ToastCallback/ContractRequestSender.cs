@@ -32,8 +32,8 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                 // Each request gets 30 seconds before the token cancels it.
                 using (var cancelToken = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 {
-                    var requestTaks = await BrokerRequestAgent.MakeRequestAsync(contractRequest, ResponseFunction, cancelToken.Token);
-                    var response = await requestTaks.ResponseRetreivalTask;
+                    var requestTask = await BrokerRequestAgent.MakeRequestAsync(contractRequest, ResponseFunction, cancelToken.Token);
+                    var response = await requestTask.ResponseRetreivalTask;
                     return response;
                 }
             }

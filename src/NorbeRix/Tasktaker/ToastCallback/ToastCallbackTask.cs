@@ -27,7 +27,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             Logger.Log(Logger.LogSeverity.Info, "==========enter ToastCallback============");
             // Execute runs synchronously, but any follow-up requests it starts go on in the
             // background after this returns.
-            HanddleToastCallbackAsync(request);
+            HandleToastCallback(request);
             // The response is empty and marked as having none; the caller gets only the keep-alive
             // time.
             var handlerResponse = await Task.FromResult(new HandlerResponse
@@ -41,7 +41,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
         }
 
 
-        private void HanddleToastCallbackAsync(ContractRequest request)
+        private void HandleToastCallback(ContractRequest request)
         {
             try
             {

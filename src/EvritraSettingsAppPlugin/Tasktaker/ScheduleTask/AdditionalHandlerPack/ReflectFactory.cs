@@ -15,8 +15,8 @@ namespace Evritra.Modern.Plugins.EvritraSettingsAppPlugin.Tasktaker.ScheduleTask
             try
             {
                 //path must be the full type path, including the namespace
-                var tmp1 = classPath.Trim();
-                obj = (T)Type.GetType(tmp1).Assembly.CreateInstance(tmp1);
+                var typeName = classPath.Trim();
+                obj = (T)Type.GetType(typeName).Assembly.CreateInstance(typeName);
             }
             catch (ArgumentException e)
             {
