@@ -154,8 +154,7 @@ namespace Evritra.Modern.Plugins.NorbeRix
         public string HandleEvent(string eventReaction)
         {
             Logger.Log(Logger.LogSeverity.Info, "HandleEvent received event with parameter:\n{0}", eventReaction);
-            string retVal = null;
-            retVal = _pluginEntryWrapper.HandleEvent(eventReaction);
+            string retVal = _pluginEntryWrapper.HandleEvent(eventReaction);
 
             Logger.Log(Logger.LogSeverity.Info, "HandleEvent return value::\n{0}", retVal);
             return retVal;
@@ -212,7 +211,6 @@ namespace Evritra.Modern.Plugins.NorbeRix
         /// <returns>ContractResponse</returns>
         private Task<BrokerResponseTask> HandleToastNotificationRequestAsync(ContractRequest request)
         {
-            ContractResponse response = null;
             // The handling is detached in the same way as the login event, and its outcome never
             // reaches the caller.
             var t = new Task(async () => await TaskManager.TaskManager.GetInstance().HandleToastNotificationRequestAsync(request));
@@ -225,7 +223,7 @@ namespace Evritra.Modern.Plugins.NorbeRix
                 ErrorCode = "0"
             };
 
-            response = new ContractResponse
+            var response = new ContractResponse
             {
                 ContractVersion = EvritraAppPromotionContractConstants.Get.ContractVersion,
 
@@ -254,8 +252,6 @@ namespace Evritra.Modern.Plugins.NorbeRix
         /// <returns>ContractResponse</returns>
         private Task<BrokerResponseTask> HandleToastCallbackRequestAsync(ContractRequest request)
         {
-            ContractResponse response = null;
-
             // Same detached pattern as toast notifications; the callback's result is never
             // reported back.
             var t = new Task(async () => await TaskManager.TaskManager.GetInstance().HandleToastCallbackRequestAsync(request));
@@ -267,7 +263,7 @@ namespace Evritra.Modern.Plugins.NorbeRix
                 ErrorCode = "0"
             };
 
-            response = new ContractResponse
+            var response = new ContractResponse
             {
                 ContractVersion = EvritraAppPromotionContractConstants.Get.ContractVersion,
 

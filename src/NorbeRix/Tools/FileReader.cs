@@ -18,8 +18,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tools
                 // is used.
                 using (StreamReader streamReader = new StreamReader(filePath, true))
                 {
-                    var s = streamReader.ReadToEnd();
-                    str = str + s;
+                    str = streamReader.ReadToEnd();
                 }
             }
             catch (FileNotFoundException)

@@ -19,13 +19,12 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tools
 
         public void Write(string message, string fileName)
         {
-            var file = fileName;
             try
             {
                 // Deleting first makes OpenOrCreate start from an empty file, so a shorter message
                 // leaves no tail of older content. Deleting a missing file does not throw.
-                File.Delete(file);
-                using (FileStream fileStream = new FileStream(file, FileMode.OpenOrCreate))
+                File.Delete(fileName);
+                using (FileStream fileStream = new FileStream(fileName, FileMode.OpenOrCreate))
                 using (StreamWriter streamWriter = new StreamWriter(fileStream))
                 {
                     streamWriter.WriteLine(message);

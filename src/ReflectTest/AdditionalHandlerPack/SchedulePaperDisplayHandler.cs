@@ -189,9 +189,7 @@ namespace ReflectTest.AdditionalHandlerPack
                 CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 var requestTask = await BrokerRequestAgent.MakeRequestAsync(request, ResponseFunction, cts.Token);
 
-                BrokerResponse BrokerResponseInstanceFromEvritraSettings = await requestTask.ResponseRetreivalTask;
-
-                finalResponse = BrokerResponseInstanceFromEvritraSettings;
+                finalResponse = await requestTask.ResponseRetreivalTask;
             }
 
             catch (Exception)

@@ -65,8 +65,6 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
             string text = "";
             try
             {
-                ResourceStringModel ResouceStrModel = model;
-
                 // Get current CultureInfo
                 CultureInfo info = Thread.CurrentThread.CurrentUICulture;
                 string curLang = info.Name;
@@ -76,10 +74,10 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                 Logger.Log(Logger.LogSeverity.Debug, "===========MultiLanguagueAgent.GetString(): current UI cultrue is ios--> " + curIso + ", lang-->" + curLang);
 
                 ResourceString value = new ResourceString();
-                if (ResouceStrModel != null)
+                if (model != null)
                 {
                     // Case-insensitive substring test, so key "zh-CN" matches ISO "zh".
-                    List<ResourceString> isoMatches = ResouceStrModel.ResourceStringList.List.FindAll(x =>
+                    List<ResourceString> isoMatches = model.ResourceStringList.List.FindAll(x =>
                     {
                         if (x.Key.IndexOf(curIso, StringComparison.OrdinalIgnoreCase) != -1)
                         {
@@ -104,7 +102,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                             if (value == null)
                             {
                                 Logger.Log(Logger.LogSeverity.Debug, "===========MultiLanguagueAgent.GetString(): there is more than one strings for iso = " + curIso + ", but no strings for lang = " + curLang + " en will be read by default.");
-                                value = ResouceStrModel.ResourceStringList.List.Find(x => x.Key.Equals("en", StringComparison.OrdinalIgnoreCase));
+                                value = model.ResourceStringList.List.Find(x => x.Key.Equals("en", StringComparison.OrdinalIgnoreCase));
                             }
                         }
                         else
@@ -115,7 +113,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.MultiLanguague
                     else
                     {
                         Logger.Log(Logger.LogSeverity.Debug, "===========MultiLanguagueAgent.GetString(): no strings for lang = " + curLang + " en will be read by default.");
-                        value = ResouceStrModel.ResourceStringList.List.Find(x => x.Key.Equals("en", StringComparison.OrdinalIgnoreCase));
+                        value = model.ResourceStringList.List.Find(x => x.Key.Equals("en", StringComparison.OrdinalIgnoreCase));
                     }
                     // When no "en" entry exists, value is null here and the read ends in the
                     // generic exception below.

@@ -198,9 +198,8 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                 // is caught below, which turns it into a null response.
                 using (var source = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 {
-                    var response = await BrokerRequestAgent.MakeRequestAsync(contract, ResponseFunction, source.Token);
-                    var brokerResponse = await response.ResponseRetreivalTask;
-                    finalResponse = brokerResponse;
+                    var brokerRequest = await BrokerRequestAgent.MakeRequestAsync(contract, ResponseFunction, source.Token);
+                    finalResponse = await brokerRequest.ResponseRetreivalTask;
                 }
             }
             catch (Exception ex)

@@ -193,10 +193,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                 if (File.Exists(recordTestPath))
                 {
                     StreamReader sr = new StreamReader(recordTestPath, true);
-                    String lineStr;
-                    String lines = "";
-                    lineStr = sr.ReadToEnd();
-                    lines += lineStr;
+                    sr.ReadToEnd();
                     sr.Close();
                     // OpenOrCreate does not truncate the file, so the new line overwrites the
                     // start of any existing content.
@@ -249,7 +246,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
                                 ResponseFunction,
                                 cts.Token);
 
-                            var result = await task.ResponseRetreivalTask;
+                            await task.ResponseRetreivalTask;
                             Logger.Log(Logger.LogSeverity.Info, "=====ScheduledTask.StartTaskWithoutToast==send contract successfully for ===" + request.Request.Name + "." + request.Request.Command.Name);
                         }
                     }
@@ -274,7 +271,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ScheduleTask
             {
                 // Toasts are shown as if triggered by a user login event, and any exception is
                 // logged and swallowed.
-                HandlerResponse response = await ToastTask.GetInstance().DoTask(request, TriggerType.UserLoginEvent);
+                await ToastTask.GetInstance().DoTask(request, TriggerType.UserLoginEvent);
             }
             catch (Exception ex)
             {

@@ -72,7 +72,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                         foreach (var contractRequestWrapper in cmd.Callback.ContractList.Items)
                         {
                             Logger.Log(Logger.LogSeverity.Info, "CallbackXMLHandler: Contract has been sent to IMC. ");
-                           var respone= await sender.PutRequest(contractRequestWrapper.Request);
+                            await sender.PutRequest(contractRequestWrapper.Request);
                         }
                     }
                     catch (Exception ex)
@@ -99,8 +99,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             }
             // The model is built from the same string that passed the signature check, so nothing
             // is re-read from disk after validation.
-            var toastMappingModel = ToastMappingModelHelper.GetInstance().GetToastMapping(xmlStr);
-            return toastMappingModel;
+            return ToastMappingModelHelper.GetInstance().GetToastMapping(xmlStr);
         }
     } 
 }

@@ -33,8 +33,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
                 using (var cancelToken = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 {
                     var requestTask = await BrokerRequestAgent.MakeRequestAsync(contractRequest, ResponseFunction, cancelToken.Token);
-                    var response = await requestTask.ResponseRetreivalTask;
-                    return response;
+                    return await requestTask.ResponseRetreivalTask;
                 }
             }
             catch (Exception e)

@@ -188,8 +188,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
         {
             IFileReader reader = new FileReader();
             var xml = reader.ReadFile(xmlFilePath, true);
-            var record = Serializer.Deserialize<T>(xml);
-            return record;
+            return Serializer.Deserialize<T>(xml);
         }
 
         private void SerializeAndWriteObjectToXmlFile<T>(T model, String filePath)
@@ -213,8 +212,7 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
         {
             var replaceKey = "encoding=\"utf-16\"";
             var newKey = "encoding=\"utf-8\"";
-            var converted = source.Replace(replaceKey, newKey);
-            return converted;
+            return source.Replace(replaceKey, newKey);
         }
         private EvritraSettingsAppRequest GetRequestList(string requestString)
         {

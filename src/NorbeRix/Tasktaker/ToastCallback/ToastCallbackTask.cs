@@ -30,14 +30,13 @@ namespace Evritra.Modern.Plugins.NorbeRix.Tasktaker.ToastCallback
             HandleToastCallback(request);
             // The response is empty and marked as having none; the caller gets only the keep-alive
             // time.
-            var handlerResponse = await Task.FromResult(new HandlerResponse
+            return await Task.FromResult(new HandlerResponse
             {
                 Response = "",
                 HasResponse = false,
                 KeepAliveMinutes = keepAlive,
                 HasKeepAliveMinutes = true,
             });
-            return handlerResponse;
         }
 
 
