@@ -1,5 +1,6 @@
 // The host's part, and no more: lays the plug-in's input where PathConfig says the host installs
-// it, answers the broker as the other plug-ins would, creates PluginEntry and drives each job.
+// it, answers the broker as the other plug-ins would, creates PluginEntry and sends it
+// each request and event.
 using System;
 using System.Diagnostics;
 using System.IO;
